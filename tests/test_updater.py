@@ -13,22 +13,17 @@ GAME = {"data/old.pxm": "old stage", "Credits.txt": "old credits", "Doukutsu.exe
 
 @pytest.fixture
 def host(tmp_path):
-    """Starts the stand-in on a free port, serving tmp_path/host; yields a function that writes its release."""
+    """Starts the stand-in on a free port, serving a release of version 1.2; yields the proxy address."""
     folder = tmp_path / "host/magcsl"
     folder.mkdir(parents=True)
+    (folder / "magscl_version.xml").write_text(
+        "<update>\n  <version>1.2</version>\n  <description>Two new levels.</description>\n</update>\n")
+    with zipfile.ZipFile(folder / "MaGCSL Levels.zip", "w") as zf:
+        for name, text in RELEASE.items():
+            zf.writestr("MaGCSL Levels/" + name, text)
     server = subprocess.Popen([sys.executable, ROOT / "stubs/mods_host.py", "0", folder.parent],
                               stdout=subprocess.PIPE, text=True)
-    port = server.stdout.readline().rsplit(":", 1)[1].strip()
-
-    def release(version, description="New levels."):
-        (folder / "magscl_version.xml").write_text(
-            f"<update>\n  <version>{version}</version>\n  <description>{description}</description>\n</update>\n")
-        with zipfile.ZipFile(folder / "MaGCSL Levels.zip", "w") as zf:
-            for name, text in RELEASE.items():
-                zf.writestr("MaGCSL Levels/" + name, text)
-        return f"http://127.0.0.1:{port}"
-
-    yield release
+    yield "http://127.0.0.1:" + server.stdout.readline().rsplit(":", 1)[1].strip()
     server.kill()
     server.wait()
 
@@ -68,7 +63,7 @@ def install(child):
 
 def test_update_offered_and_taken(tmp_path, host):
     folder = game(tmp_path, GAME)
-    child = start(folder, host("1.2", "Two new levels."))
+    child = start(folder, host)
     child.expect_exact("Version 1.0 found")
     child.expect_exact("Version 1.2 found.")
     child.expect_exact("Update log: Two new levels.")
@@ -79,20 +74,20 @@ def test_update_offered_and_taken(tmp_path, host):
 
 def test_update_declined(tmp_path, host):
     folder = game(tmp_path, GAME)
-    finish(start(folder, host("1.2")), "Update log: ", "n")
+    finish(start(folder, host), "Update log: ", "n")
     assert snapshot(folder) == GAME
 
 
 def test_up_to_date(tmp_path, host):
     folder = game(tmp_path, {**GAME, "version": "1.2"})
-    finish(start(folder, host("1.2")), "No new update found")
+    finish(start(folder, host), "No new update found")
     assert snapshot(folder) == {**GAME, "version": "1.2"}
 
 
 def test_version_file_missing(tmp_path, host):
     files = {k: v for k, v in GAME.items() if k != "version"}
     folder = game(tmp_path, files)
-    child = start(folder, host("1.2"))
+    child = start(folder, host)
     child.expect_exact("The version file has not been found")
     assert "Version 1.2 found." in install(child)
     assert snapshot(folder) == {**RELEASE, "version": "1.2"}
@@ -101,11 +96,10 @@ def test_version_file_missing(tmp_path, host):
 def test_mod_files_missing(tmp_path, host):
     files = {k: v for k, v in GAME.items() if k != "Doukutsu.exe"}
     folder = game(tmp_path, {**files, "DoConfig.exe": "own doconfig"})
-    proxy = host("1.2")
-    finish(start(folder, proxy), "Some mod files are missing", "n")
+    finish(start(folder, host), "Some mod files are missing", "n")
     assert snapshot(folder) == {**files, "DoConfig.exe": "own doconfig"}
 
-    child = start(folder, proxy)
+    child = start(folder, host)
     child.expect_exact("Some mod files are missing")
     assert "DoConfig not detected" not in install(child)
     assert snapshot(folder) == {**RELEASE, "DoConfig.exe": "own doconfig", "version": "1.2"}
