@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -13,7 +14,7 @@ namespace MaGCSL_updater
         {
             const string versionPath = "http://mods.example/magcsl/magscl_version.xml";
 
-            XmlReader reader = XmlReader.Create(versionPath);
+            using XmlReader reader = XmlReader.Create(versionPath);
 
             if ((System.IO.File.Exists("Doukutsu.exe") && System.IO.File.Exists("Credits.txt")) && System.IO.Directory.Exists("data"))
             {
@@ -98,12 +99,12 @@ namespace MaGCSL_updater
 
                 if (versionFound)
                 {
-                    if (Convert.ToDouble(oldVersion) >= Convert.ToDouble(newVersion))
+                    if (Convert.ToDouble(oldVersion, CultureInfo.InvariantCulture) >= Convert.ToDouble(newVersion, CultureInfo.InvariantCulture))
                     {
                         Console.WriteLine("No new update found, press any key to close this window.");
                         Console.ReadKey();
                     }
-                    else if (Convert.ToDouble(oldVersion) < Convert.ToDouble(newVersion))
+                    else if (Convert.ToDouble(oldVersion, CultureInfo.InvariantCulture) < Convert.ToDouble(newVersion, CultureInfo.InvariantCulture))
                     {
                         Console.WriteLine("A new version has been found, do you want to update Y/N? Canceling will close the window.");
                         Console.WriteLine(string.Format("Update log: {0}", updateDescription));
@@ -176,7 +177,7 @@ namespace MaGCSL_updater
                 client.DownloadFile("http://mods.example/magcsl/MaGCSL%20Levels.zip", "dl.temp.zip");
             }
             Console.WriteLine("Extracting zip file...");
-            ZipFile.ExtractToDirectory("dl.temp.zip", System.IO.Directory.GetCurrentDirectory());
+            ZipFile.ExtractToDirectory("dl.temp.zip", System.IO.Directory.GetCurrentDirectory(), true);
 
             Console.WriteLine("Backing up old data...");
             System.IO.Directory.CreateDirectory("old_backup");
@@ -192,7 +193,7 @@ namespace MaGCSL_updater
 
             try
             {
-                System.IO.File.Copy("Credits.txt", "old_backup/Credits.txt");
+                System.IO.File.Copy("Credits.txt", "old_backup/Credits.txt", true);
             }
             catch
             {
@@ -201,7 +202,7 @@ namespace MaGCSL_updater
 
             try
             {
-                System.IO.File.Copy("Doukutsu.exe", "old_backup/Doukutsu.exe");
+                System.IO.File.Copy("Doukutsu.exe", "old_backup/Doukutsu.exe", true);
             }
             catch
             {
@@ -214,9 +215,15 @@ namespace MaGCSL_updater
             {
                 System.IO.Directory.Delete("data", true);
             }
-            catch
+            catch (DirectoryNotFoundException)
             {
 
+            }
+            catch
+            {
+                Console.WriteLine("data folder could not be deleted, the update has been canceled. The old files are in old_backup, press any key to close this window.");
+                Console.ReadKey();
+                Environment.Exit(1);
             }
             try
             {
@@ -224,7 +231,9 @@ namespace MaGCSL_updater
             }
             catch
             {
-
+                Console.WriteLine("credits file could not be deleted, the update has been canceled. The old files are in old_backup, press any key to close this window.");
+                Console.ReadKey();
+                Environment.Exit(1);
             }
             try
             {
@@ -232,7 +241,9 @@ namespace MaGCSL_updater
             }
             catch
             {
-
+                Console.WriteLine("doukutsu.exe could not be deleted, the update has been canceled. The old files are in old_backup, press any key to close this window.");
+                Console.ReadKey();
+                Environment.Exit(1);
             }
 
             CopyDirectory("MaGCSL Levels/data", "data");
@@ -277,7 +288,7 @@ namespace MaGCSL_updater
             foreach (FileInfo file in files)
             {
                 string targetFilePath = Path.Combine(destination, file.Name);
-                file.CopyTo(targetFilePath, false);
+                file.CopyTo(targetFilePath, true);
             }
 
             // Recursively copy subdirectories

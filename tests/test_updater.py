@@ -40,19 +40,19 @@ def snapshot(folder):
     return {p.relative_to(folder).as_posix(): p.read_text() for p in folder.rglob("*") if p.is_file()}
 
 
-def start(folder, proxy):
-    child = pexpect.spawn("dotnet", [str(DLL)], cwd=folder, env=dict(os.environ, http_proxy=proxy),
+def start(folder, proxy, **env):
+    child = pexpect.spawn("dotnet", [str(DLL)], cwd=folder, env=dict(os.environ, http_proxy=proxy, **env),
                           encoding="utf-8", timeout=60)
     child.logfile_read = io.StringIO()
     return child
 
 
-def finish(child, prompt, key="k"):
+def finish(child, prompt, key="k", status=0):
     child.expect_exact(prompt)
     child.send(key)
     child.expect(pexpect.EOF)
     child.close()
-    assert child.exitstatus == 0
+    assert child.exitstatus == status
     return child.logfile_read.getvalue()
 
 
@@ -61,15 +61,31 @@ def install(child):
     return finish(child, "Done! Press any key to continue")
 
 
-def test_update_offered_and_taken(tmp_path, host):
-    folder = game(tmp_path, GAME)
-    child = start(folder, host)
+@pytest.mark.parametrize("env, leftover", [({}, {}), ({"LC_ALL": "fr_FR.UTF-8"}, {}),
+                                           ({}, {"MaGCSL Levels/Credits.txt": "older credits"})],
+                         ids=["plain", "decimal comma locale", "after a failed update"])
+def test_update_offered_and_taken(tmp_path, host, env, leftover):
+    folder = game(tmp_path, {**GAME, **leftover})
+    child = start(folder, host, **env)
     child.expect_exact("Version 1.0 found")
     child.expect_exact("Version 1.2 found.")
     child.expect_exact("Update log: Two new levels.")
     child.send("x")
     install(child)
     assert snapshot(folder) == {**RELEASE, "version": "1.2"}
+
+
+def test_update_canceled_when_the_game_is_running(tmp_path, host):
+    folder = game(tmp_path, GAME)
+    subprocess.run(["chattr", "+i", folder / "Doukutsu.exe"], check=True)
+    try:
+        child = start(folder, host)
+        child.send("y")
+        finish(child, "doukutsu.exe could not be deleted", status=1)
+    finally:
+        subprocess.run(["chattr", "-i", folder / "Doukutsu.exe"], check=True)
+    assert snapshot(folder / "old_backup") == {k: v for k, v in GAME.items() if k != "version"}
+    assert not (folder / "data").exists() and (folder / "version").read_text() == "1.0"
 
 
 def test_update_declined(tmp_path, host):
